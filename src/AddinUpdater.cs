@@ -8,6 +8,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Security.Cryptography;
 using Microsoft.Win32;
+using static EvnoRix.EvnoRix;
 
 namespace EvnoRix
 {

@@ -138,7 +138,7 @@ namespace EvnoRix
                 // the add-in's lifetime, which the static field ensures.
                 ChannelReturnCodes vcinitRetCode = entryPoints.VirtualChannelInit(ref Channel, ChannelList, 1, 1, channelInitEventDelegate);
 
-                if (vcinitRetCode != ChannelReturnCodes.CHANNEL_RC_OK)
+                if (vcinitRetCode != ChannelReturnCodes.Ok)
                 {
                     AddinLog.LogLine(string.Format("RDP Virtual channel init failed with return code: {0}", vcinitRetCode));
                     return false;
@@ -235,7 +235,7 @@ namespace EvnoRix
                             // Get the name of the remote machine
                             serverName = DecodeServerName(CopyEventData(data, dataLength, "ChannelEvents.Connected"));
 
-                            if (retCode != ChannelReturnCodes.CHANNEL_RC_OK)
+                            if (retCode != ChannelReturnCodes.Ok)
                             {
                                 // Failed to open virtual channel
                                 AddinLog.LogLine(string.Format("The attempted connection to server has {0} failed.", serverName));
@@ -631,7 +631,7 @@ namespace EvnoRix
             AddinLog.LogSafe(string.Format(@"Beginning write of ({0})", writeRequest));
             ChannelReturnCodes rc = writeRequest.Write();
 
-            if (rc != ChannelReturnCodes.CHANNEL_RC_OK)
+            if (rc != ChannelReturnCodes.Ok)
             {
                 ClearActiveWrite();
                 throw new Exception(@"Error writing to virtual channel: " + rc.ToString());
