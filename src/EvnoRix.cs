@@ -890,7 +890,7 @@ namespace EvnoRix
                         virtualChannelWriteDelegate = this.virtualChannelWriteDelegate;
                     }
                 }
-                EvnoRix.WriteToVirtualChannelSerially(new VirtualChannelWriteRequest(bufferContent, virtualChannelWriteHandle, virtualChannelWriteDelegate)
+                EvnoRix.WriteToVirtualChannelSerially(new VirtualChannelWriteRequest(bufferContent, Encoding.UTF8, virtualChannelWriteHandle, virtualChannelWriteDelegate)
                 {
                     OptionalDescription = string.Format(@"Stub PID: {0}; ", lastActiveProcessId) + (request.HasHeader(@"X-NxPacketID") && !string.IsNullOrEmpty(request.GetHeader(@"X-NxPacketID")) ? @"X-NxPacketID: " + request.GetHeader(@"X-NxPacketID") + @"; " : @"") + "Content-Length: " + request.GetHeader(@"Content-Length")
                 }
