@@ -54,12 +54,42 @@ namespace EvnoRix.Tests
     }
 
     /// <summary>
+    /// Points the add-in's log at a file of the test's own, and back when disposed.
+    /// </summary>
+    internal sealed class AddinLogCapture : IDisposable
+    {
+        private static readonly LogFile AddinLogBefore = EvnoRix.AddinLog;
+        private readonly string path = Path.GetTempFileName();
+
+        public AddinLogCapture()
+        {
+            EvnoRix.AddinLog = new LogFile(path);
+        }
+
+        public string Text
+        {
+            get
+            {
+                using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
+                {
+                    return reader.ReadToEnd();
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            EvnoRix.AddinLog = AddinLogBefore;
+            File.Delete(path);
+        }
+    }
+
+    /// <summary>
     /// Plays the client's side of the channel for a test, with the add-in logging to a file of its own.
     /// </summary>
     internal sealed class ChannelHost : IDisposable
     {
-        private static readonly LogFile AddinLogBefore = EvnoRix.AddinLog;
-        private readonly string logPath = Path.GetTempFileName();
+        private readonly AddinLogCapture log = new AddinLogCapture();
         private readonly BlockingCollection<string> written = new BlockingCollection<string>();
         private ChannelInitEventDelegate initEvent;
         private ChannelOpenEventDelegate openEvent;
@@ -68,21 +98,7 @@ namespace EvnoRix.Tests
 
         public string Registered { get; private set; }
 
-        public ChannelHost()
-        {
-            EvnoRix.AddinLog = new LogFile(logPath);
-        }
-
-        public string Log
-        {
-            get
-            {
-                using (var reader = new StreamReader(new FileStream(logPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
-                {
-                    return reader.ReadToEnd();
-                }
-            }
-        }
+        public string Log => log.Text;
 
         public bool Load()
         {
@@ -154,8 +170,7 @@ namespace EvnoRix.Tests
             {
                 Raise(ChannelEvents.Terminated);
             }
-            EvnoRix.AddinLog = AddinLogBefore;
-            File.Delete(logPath);
+            log.Dispose();
         }
 
         private static void InNativeMemory(byte[] bytes, int offset, int length, Action<IntPtr, int> call)
