@@ -50,7 +50,8 @@ namespace RdpClient
             }
 
             initEvent(InitHandle, ChannelEvents.Initialized, IntPtr.Zero, 0);
-            WithNativeCopy(Encoding.Unicode.GetBytes(args[0] + "\0"), 0, args[0].Length * 2 + 2,
+            byte[] serverName = Encoding.Unicode.GetBytes(args[0] + "\0");
+            WithNativeCopy(serverName, 0, serverName.Length,
                 (data, length) => initEvent(InitHandle, ChannelEvents.Connected, data, length));
 
             for (int i = 1; i < args.Length; i++)

@@ -22,9 +22,10 @@ namespace EvnoRix.Tests
         {
             var port = new TcpListener(IPAddress.Loopback, 0);
             port.Start();
-            Url = "http://127.0.0.1:" + ((IPEndPoint)port.LocalEndpoint).Port + "/";
+            string prefix = "http://127.0.0.1:" + ((IPEndPoint)port.LocalEndpoint).Port + "/";
             port.Stop();
-            listener.Prefixes.Add(Url);
+            listener.Prefixes.Add(prefix);
+            Url = prefix + "EvnoRix.zip";
             listener.Start();
             new Thread(() =>
             {
@@ -44,7 +45,6 @@ namespace EvnoRix.Tests
                     context.Response.Close();
                 }
             }) { IsBackground = true }.Start();
-            Url += "EvnoRix.zip";
         }
 
         public string Url { get; }

@@ -50,6 +50,15 @@ namespace EvnoRix.Tests
             Assert.Equal(content, reply.Content.TrimEnd('\n'));
         }
 
+        private static void AssertFault(SoapRequest fault, string packetId, string message)
+        {
+            Assert.NotNull(fault);
+            Assert.StartsWith("HTTP/1.1 500 ", fault.Request);
+            Assert.True(fault.Valid);
+            Assert.Equal(packetId, fault.GetHeader("X-NxPacketID"));
+            Assert.Contains(message, fault.Content);
+        }
+
         [Fact]
         public void LoadRegistersTheChannelAndFailsWhenInitAnswersAnError()
         {
@@ -135,11 +144,7 @@ namespace EvnoRix.Tests
 
                 host.Send(Call("4", Envelope).Substring(0, 60));
 
-                SoapRequest fault = host.NextWrite();
-                Assert.StartsWith("HTTP/1.1 500 ", fault.Request);
-                Assert.True(fault.Valid);
-                Assert.Equal("", fault.GetHeader("X-NxPacketID"));
-                Assert.Contains("no virtual channel request was detected", fault.Content);
+                AssertFault(host.NextWrite(), "", "no virtual channel request was detected");
             }
         }
 
@@ -157,11 +162,7 @@ namespace EvnoRix.Tests
                 {
                     host.Send(Call("5", Envelope));
 
-                    SoapRequest fault = host.NextWrite();
-                    Assert.StartsWith("HTTP/1.1 500 ", fault.Request);
-                    Assert.True(fault.Valid);
-                    Assert.Equal("5", fault.GetHeader("X-NxPacketID"));
-                    Assert.Contains("EvnoRixStub.exe does not exist", fault.Content);
+                    AssertFault(host.NextWrite(), "5", "EvnoRixStub.exe does not exist");
                 }
                 finally
                 {
