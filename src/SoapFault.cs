@@ -12,7 +12,7 @@ namespace EvnoRix
         {
             // The fault code is the HResult as a decimal string, e.g. "-2146233088". The
             // faultstring carries the type, message and stack of each nested exception.
-            return GenerateSoapFaultXml(exception.HResult.ToString(), GenerateExceptionMessageWithStack(exception), exception.Source, exception.TargetSite.ToString());
+            return GenerateSoapFaultXml(exception.HResult.ToString(), GenerateExceptionMessageWithStack(exception), exception.Source, exception.TargetSite?.ToString());
         }
 
         public static string GenerateSoapFaultXml(string faultcode, string faultstring, string faultactor, string detail)
@@ -40,8 +40,7 @@ namespace EvnoRix
                     else
                     {
                         // A prefix is added only when the code equals one of the declared
-                        // namespace URIs. Any other code is doubled around a colon, e.g. "12"
-                        // becomes "12:12".
+                        // namespace URIs. Any other code is written as it is, e.g. "12".
                         switch (faultcode)
                         {
                             case "http://schemas.xmlsoap.org/soap/envelope/":
@@ -57,7 +56,7 @@ namespace EvnoRix
                                 break;
 
                             default:
-                                soapFaultCode = faultcode + ":" + faultcode;
+                                soapFaultCode = faultcode;
                                 break;
                         }
                     }
@@ -70,15 +69,12 @@ namespace EvnoRix
                     if (faultactor != null)
                         xtw.WriteElementString("faultactor", faultactor);
 
-                    // A non-null detail is written as escaped text straight inside Fault, not
-                    // wrapped in a detail element. Only null produces the empty detail element.
+                    // A non-null detail is written as escaped text inside the detail element;
+                    // null leaves that element empty.
+                    xtw.WriteStartElement("detail");
                     if (detail != null)
                         xtw.WriteString(detail);
-                    else
-                    {
-                        xtw.WriteStartElement("detail");
-                        xtw.WriteEndElement();
-                    }
+                    xtw.WriteEndElement();
 
                     // Closes Fault, Body and Envelope, in that order.
                     xtw.WriteEndElement();

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
+using System.Xml;
 using EvnoRix.WtsApi32;
 using Xunit;
 
@@ -57,6 +58,12 @@ namespace EvnoRix.Tests
             Assert.True(fault.Valid);
             Assert.Equal(packetId, fault.GetHeader("X-NxPacketID"));
             Assert.Contains(message, fault.Content);
+
+            // The code is the exception's HResult as it is, and the thrower is inside the detail element.
+            var xml = new XmlDocument();
+            xml.LoadXml(fault.Content);
+            Assert.Equal("-2146233088", xml.SelectSingleNode("//faultcode").InnerText);
+            Assert.Contains("(", xml.SelectSingleNode("//detail")?.InnerText);
         }
 
         [Fact]
