@@ -457,6 +457,11 @@ namespace EvnoRix
                 {
                     architecture = GetAssemblyArchitecture(addinFileUpdate.InstalledFilePath);
                 }
+                else if (updatedArchitecture == ProcessorArchitecture.MSIL)
+                {
+                    // A new AnyCPU assembly loads in a process of either architecture.
+                    return true;
+                }
                 else
                 {
                     architecture = (Environment.Is64BitProcess) ? ProcessorArchitecture.Amd64 : ProcessorArchitecture.X86;

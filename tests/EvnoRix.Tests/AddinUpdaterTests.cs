@@ -63,14 +63,14 @@ namespace EvnoRix.Tests
         private readonly string addinFolder = StubProcess.GetCurrentAssemblyPath();
         private readonly AddinLogCapture log = new AddinLogCapture();
 
-        private static byte[] Zip(string name, string text)
+        private static byte[] Zip(string name, byte[] content)
         {
             using (var stream = new MemoryStream())
             {
                 using (var archive = new ZipArchive(stream, ZipArchiveMode.Create))
-                using (var writer = new StreamWriter(archive.CreateEntry(name).Open()))
+                using (Stream entry = archive.CreateEntry(name).Open())
                 {
-                    writer.Write(text);
+                    entry.Write(content, 0, content.Length);
                 }
                 return stream.ToArray();
             }
@@ -87,7 +87,7 @@ namespace EvnoRix.Tests
 
         public void Dispose()
         {
-            foreach (string file in Directory.GetFiles(addinFolder, FileName + "*"))
+            foreach (string file in Directory.GetFiles(addinFolder, Path.GetFileNameWithoutExtension(FileName) + "*"))
             {
                 File.Delete(file);
             }
@@ -97,7 +97,7 @@ namespace EvnoRix.Tests
         [Fact]
         public void NewFileIsInstalledAndTheSameZipAgainLeavesItAlone()
         {
-            using (var server = new UpdateServer(Zip(FileName, "update 1")))
+            using (var server = new UpdateServer(Zip(FileName, Encoding.UTF8.GetBytes("update 1"))))
             {
                 Update(server);
                 Assert.Equal("update 1", File.ReadAllText(Path.Combine(addinFolder, FileName)));
@@ -111,9 +111,22 @@ namespace EvnoRix.Tests
         }
 
         [Fact]
+        public void NewAnyCpuAssemblyIsInstalled()
+        {
+            string assembly = Path.ChangeExtension(FileName, ".dll");
+            using (var server = new UpdateServer(Zip(assembly, File.ReadAllBytes(typeof(AddinUpdaterTests).Assembly.Location))))
+            {
+                Update(server);
+
+                Assert.Contains("Updated " + assembly, log.Text);
+                Assert.True(File.Exists(Path.Combine(addinFolder, assembly)));
+            }
+        }
+
+        [Fact]
         public void DisabledUpdateFetchesNothing()
         {
-            using (var server = new UpdateServer(Zip(FileName, "update 1")))
+            using (var server = new UpdateServer(Zip(FileName, Encoding.UTF8.GetBytes("update 1"))))
             {
                 Update(server, "1");
 
