@@ -33,6 +33,8 @@ namespace EvnoRix
 
         // String builder for caching input that comes back in multiple virtual channel messages
         private static StringBuilder receivedData = new StringBuilder();
+        // Decodes the chunks of one message as a whole, keeping a character split across chunks
+        private static Decoder receivedDecoder = Encoding.Default.GetDecoder();
 
         // The add-in logger
         public static LogFile AddinLog { get; set; } = new LogFile(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "EvnoRixLog.txt"));
@@ -332,9 +334,9 @@ namespace EvnoRix
                             switch (dataFlags & ChannelFlags.Only)
                             {
                                 case ChannelFlags.Only:
-                                    // Each chunk is decoded separately with the system ANSI code
-                                    // page, so a multibyte character split across chunks would not
-                                    // decode correctly.
+                                    // Messages are decoded with the system's default code page; the
+                                    // chunks of one message go through one decoder, so a multibyte
+                                    // character split across chunks decodes whole.
                                     string msg = Encoding.Default.GetString(dataBytes);
                                     AddinLog.LogLine("Receiving data...");
                                     AddinLog.LogLine("Data acquisition complete, launching stub process.");
@@ -344,14 +346,15 @@ namespace EvnoRix
                                     // A First chunk discards any partial message left by an
                                     // earlier transfer that never delivered Last.
                                     receivedData.Clear();
-                                    receivedData.Append(Encoding.Default.GetString(dataBytes));
+                                    receivedDecoder.Reset();
+                                    receivedData.Append(DecodeChunk(dataBytes, false));
                                     AddinLog.LogLine("Receiving data...");
                                     break;
                                 case ChannelFlags.Middle:
-                                    receivedData.Append(Encoding.Default.GetString(dataBytes));
+                                    receivedData.Append(DecodeChunk(dataBytes, false));
                                     break;
                                 case ChannelFlags.Last:
-                                    receivedData.Append(Encoding.Default.GetString(dataBytes));
+                                    receivedData.Append(DecodeChunk(dataBytes, true));
                                     AddinLog.LogLine("Data acquisition complete, launching stub process.");
                                     string msg2 = receivedData.ToString();
                                     ProcessInputData(openHandle, msg2);
@@ -727,6 +730,17 @@ namespace EvnoRix
                 AddinLog.LogSafe(string.Format(@"Failed to copy event payload for {0}. Length={1}. Exception: {2}", context, dataLength, ex));
                 return new byte[0];
             }
+        }
+
+        /// <summary>
+        /// Decodes one chunk of a message; the bytes of a character cut at a chunk's end wait in the
+        /// decoder for the next chunk, and the last chunk flushes them.
+        /// </summary>
+        private static char[] DecodeChunk(byte[] bytes, bool last)
+        {
+            char[] chars = new char[receivedDecoder.GetCharCount(bytes, 0, bytes.Length, last)];
+            receivedDecoder.GetChars(bytes, 0, bytes.Length, chars, 0, last);
+            return chars;
         }
 
         /// <summary>

@@ -113,7 +113,9 @@ namespace EvnoRix.Tests
                 host.WaitFor(() => idleStubs.Count == 1);
                 string content = string.Concat(Enumerable.Repeat(Envelope + "\r\n", 40));
                 string message = Call("2", content);
-                host.Send(message, message.Length / 3 + 1);
+                // The first chunk ends inside an 'é', whose second byte starts the next chunk.
+                byte[] bytes = System.Text.Encoding.UTF8.GetBytes(message);
+                host.Send(message, Array.IndexOf(bytes, (byte)0xC3, bytes.Length / 3) + 1);
                 AssertReply(host.NextWrite(), "2", content.Replace("\r\n", "\n").TrimEnd('\n'));
                 // Terminated must not come before the helper is back among the idle ones.
                 host.WaitFor(() => idleStubs.Count == 1);
