@@ -71,7 +71,7 @@ namespace EvnoRix
         {
             try
             {
-                LogLine(string.Format(logText));
+                LogLine(logText);
             }
             catch
             {
