@@ -52,11 +52,14 @@ namespace EvnoRix
                     PrepareUpdateFiles();
                     ApplyUpdate();
                     AddinLog.LogLine("Update succeeded.");
-                    CleanUpUpdate();                
                 }
                 catch (Exception exception)
                 {
                     AddinLog.LogLine("Update failed with exception:\r\n{0}", exception.ToString());
+                }
+                finally
+                {
+                    CleanUpUpdate();
                 }
             }
         }
