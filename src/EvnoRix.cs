@@ -467,8 +467,17 @@ namespace EvnoRix
                             stub = new StubProcess();
                         }
 
-                        // Put in active pool
-                        activeStubs.Add(packetId, stub);
+                        // Put in active pool; a missing or already active packet id throws,
+                        // and the stub goes back to the idle pool
+                        try
+                        {
+                            activeStubs.Add(packetId, stub);
+                        }
+                        catch
+                        {
+                            idleStubs.Push(stub);
+                            throw;
+                        }
                     }
 
                     try
@@ -514,11 +523,13 @@ namespace EvnoRix
                     catch
                     {
                         // Removes the registration on any failure so the packet id can be reused,
-                        // then rethrows so a fault is sent.
+                        // disposes the stub, which no collection holds now, then rethrows so a
+                        // fault is sent.
                         lock (stubCollectionsLock)
                         {
                             activeStubs.Remove(packetId);
                         }
+                        stub.Dispose();
                         throw;
                     }
                 }
