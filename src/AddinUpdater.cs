@@ -122,11 +122,11 @@ namespace EvnoRix
             {
                 if (registryKey != null)
                 {
-                    string backupAutoUpdateURL = registryKey.GetValue("AutoUpdateUrlOverride")?.ToString();
-                    if (!string.IsNullOrEmpty(backupAutoUpdateURL))
+                    string autoUpdateUrlOverride = registryKey.GetValue("AutoUpdateUrlOverride")?.ToString();
+                    if (!string.IsNullOrEmpty(autoUpdateUrlOverride))
                     {
-                        AddinLog.LogLine("Using custom auto update URL: " + backupAutoUpdateURL);
-                        return backupAutoUpdateURL;
+                        AddinLog.LogLine("Using custom auto update URL: " + autoUpdateUrlOverride);
+                        return autoUpdateUrlOverride;
                     }
                     AddinLog.LogLine("Using production auto update URL: " + defaultAutoUpdateURL);
                     return defaultAutoUpdateURL;
@@ -408,7 +408,7 @@ namespace EvnoRix
                     {
                         lfanew = ExpectedLfanew;
                     }
-                    if ((long)lfanew > stream.Length - 256)
+                    if (lfanew > stream.Length - 256)
                     {
                         return false;
                     }
@@ -419,7 +419,7 @@ namespace EvnoRix
                     }
                     // IMAGE_FILE_HEADER
                     stream.Position += 20;
-                    var magic = (UInt16)reader.ReadUInt16();
+                    ushort magic = reader.ReadUInt16();
                     ushort clrHeaderOffset;
                     switch (magic)
                     {
@@ -438,7 +438,7 @@ namespace EvnoRix
                         return false;
                     }
                     return true;
-                };
+                }
             }
 
             private ProcessorArchitecture GetAssemblyArchitecture(string filePath)
@@ -493,13 +493,12 @@ namespace EvnoRix
                 byte[] updateFileHash = GetFileHash(addinFileUpdate.UpdateFilePath);
                 byte[] installedFileHash = GetFileHash(addinFileUpdate.InstalledFilePath);
 
-                bool isFilesDifferent = !updateFileHash.SequenceEqual(installedFileHash);
-                return isFilesDifferent;
+                return !updateFileHash.SequenceEqual(installedFileHash);
             }
 
             private byte[] GetFileHash(string filePath)
             {
-                using (var md5 = System.Security.Cryptography.MD5.Create())
+                using (var md5 = MD5.Create())
                 {
                     using (FileStream fileStream = File.Open(filePath, FileMode.Open, FileAccess.Read, FileShare.Read))
                     {
