@@ -37,7 +37,7 @@ namespace EvnoRix
         private static Decoder receivedDecoder = Encoding.Default.GetDecoder();
 
         // The add-in logger
-        public static LogFile AddinLog { get; set; } = new LogFile(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "EvnoRixLog.txt"));
+        public static LogFile AddinLog { get; set; } = new LogFile(Path.Combine(Path.GetTempPath(), "EvnoRixLog.txt"));
 
         // AddinUpdater
         private static object addinUpdaterLock = new object();
@@ -105,7 +105,7 @@ namespace EvnoRix
             {
                 AddinLog.LogLine("Log file initialization was successful.");
 
-                // Election to truncate log file of over 10,000 lines                               
+                // Truncate the log file if it is larger than 10,000 KB                               
                 AddinLog.TruncateIfLargerThan(10000);
 
                 // This call ensures the updater only runs as long as it's needed
@@ -125,20 +125,20 @@ namespace EvnoRix
                 }
 
                 // Copy net structure and save entry points for later channel data sending
-                ChannelDef[] ChannelList = new ChannelDef[1];
-                ChannelList[0] = new ChannelDef();
+                ChannelDef[] channelList = new ChannelDef[1];
+                channelList[0] = new ChannelDef();
 
                 entryPoints = entry;
 
                 // Register virtual channel to Terminal Services and save pointer to virtual channel for sending input data
-                ChannelList[0].name = ChannelName;
+                channelList[0].name = ChannelName;
 
                 // Reset so a disconnect before any Connected event logs as a failed connection.
                 serverName = null;
                 
                 // Registers a single channel; the delegate passed here must remain referenced for
                 // the add-in's lifetime, which the static field ensures.
-                ChannelReturnCodes vcinitRetCode = entryPoints.VirtualChannelInit(ref Channel, ChannelList, 1, 1, channelInitEventDelegate);
+                ChannelReturnCodes vcinitRetCode = entryPoints.VirtualChannelInit(ref Channel, channelList, 1, 1, channelInitEventDelegate);
 
                 if (vcinitRetCode != ChannelReturnCodes.Ok)
                 {
@@ -200,7 +200,7 @@ namespace EvnoRix
                 DisposeStubs(activeStubs.Values, "Active");
                 activeStubs.Clear();
 
-                // Dispose all idle resuable tasks
+                // Dispose all idle reusable tasks
                 DisposeStubs(idleStubs, "Idle");
                 idleStubs.Clear();
 
@@ -356,8 +356,7 @@ namespace EvnoRix
                                 case ChannelFlags.Last:
                                     receivedData.Append(DecodeChunk(dataBytes, true));
                                     AddinLog.LogLine("Data acquisition complete, launching stub process.");
-                                    string msg2 = receivedData.ToString();
-                                    ProcessInputData(openHandle, msg2);
+                                    ProcessInputData(openHandle, receivedData.ToString());
                                     // Cleared after processing so the next message starts empty
                                     // even if no First arrives.
                                     receivedData.Clear();
@@ -409,7 +408,7 @@ namespace EvnoRix
         }
 
         /// <summary>
-        /// Processive a stub termination request, if any
+        /// Processes a stub termination request, if any
         /// </summary>
         /// <param name="request">The constructed SOAP request to inspect</param>
         /// <returns>true if this request was a V1 abort, or false otherwise</returns>
@@ -781,7 +780,7 @@ namespace EvnoRix
             return name;
         }
 
-        #region
+        #region Stub pools
 
         /// <summary>
         /// Guards activeStubs, idleStubs and completedStubs; every move between them happens under
@@ -799,7 +798,7 @@ namespace EvnoRix
 
     }
 
-    #region
+    #region StubProcess
 
     /// <summary>
     /// Owns one helper process: a request is written to its stdin, reply lines are gathered from
@@ -825,7 +824,7 @@ namespace EvnoRix
         /// Virtual channel handle we will write to when we have an answer
         /// </summary>
         private int virtualChannelHandle;
-        private WtsApi32.VirtualChannelWriteDelegate virtualChannelWriteDelegate;
+        private VirtualChannelWriteDelegate virtualChannelWriteDelegate;
 
         /// <summary>
         /// Stub process handle communicate with. Assigned in EnsureStubProcess.
@@ -846,7 +845,7 @@ namespace EvnoRix
 
         public static string GetCurrentAssemblyPath()
         {
-            return Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+            return Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
         }
 
         private bool HasEnding(string fullString, string ending)
@@ -876,7 +875,7 @@ namespace EvnoRix
                 SoapRequest request = null;
 
                 int virtualChannelWriteHandle;
-                WtsApi32.VirtualChannelWriteDelegate virtualChannelWriteDelegate;
+                VirtualChannelWriteDelegate virtualChannelWriteDelegate;
 
                 lock (stubOutputBufferLock)
                 {
@@ -979,7 +978,7 @@ namespace EvnoRix
             }
         }
 
-        private void UnensureStubProcess()
+        private void StopStubProcess()
         {
             lock (stubProcessLock)
             {
@@ -1005,7 +1004,7 @@ namespace EvnoRix
         /// Returns true when the request was handed to a running process, whatever the outcome;
         /// false means the process was gone before input could be sent.
         /// </summary>
-        public bool Go(string virtualChannelInput, int virtualChannelHandle, WtsApi32.VirtualChannelWriteDelegate virtualChannelWriteDelegate)
+        public bool Go(string virtualChannelInput, int virtualChannelHandle, VirtualChannelWriteDelegate virtualChannelWriteDelegate)
         {
             try
             {
@@ -1113,7 +1112,7 @@ namespace EvnoRix
         {
             try
             {
-                UnensureStubProcess();
+                StopStubProcess();
 
                 // Wait handles are nulled after disposal so a second Dispose skips them; errors
                 // are swallowed because Dispose runs during shutdown.
